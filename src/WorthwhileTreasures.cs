@@ -32,22 +32,22 @@ namespace SolreTec.WorthwhileTreasures
                 ? ZNetScene.instance.GetPrefab(view.GetZDO().GetPrefab())
                 : null;
             string name = source ? source.name : chest.gameObject.name;
-            // Any biome not in the switch, or a missing world generator, leaves the bonus at 1.
-            int bonus = 1;
+            // Any biome not in the switch, or a missing world generator, leaves the tier at 1.
+            int biomeTier = 1;
             if (WorldGenerator.instance != null) {
                 var biome = WorldGenerator.instance.GetBiome(chest.transform.position.x, chest.transform.position.z);
                 switch (biome) {
-                    case Heightmap.Biome.Swamp: bonus = 2; break;
-                    case Heightmap.Biome.Mountain: bonus = 3; break;
-                    case Heightmap.Biome.Plains: bonus = 4; break;
-                    case Heightmap.Biome.Mistlands: bonus = 5; break;
-                    case Heightmap.Biome.AshLands: bonus = 6; break;
-                    case Heightmap.Biome.DeepNorth: bonus = 7; break;
+                    case Heightmap.Biome.Swamp: biomeTier = 2; break;
+                    case Heightmap.Biome.Mountain: biomeTier = 3; break;
+                    case Heightmap.Biome.Plains: biomeTier = 4; break;
+                    case Heightmap.Biome.Mistlands: biomeTier = 5; break;
+                    case Heightmap.Biome.AshLands: biomeTier = 6; break;
+                    case Heightmap.Biome.DeepNorth: biomeTier = 7; break;
                 }
             }
-            // The biome bonus matters only when the name starts with the treasure prefix but has
+            // The biome tier matters only when the name starts with the treasure prefix but has
             // no known keyword.
-            return ChestPolicy.Tier(name, bonus);
+            return ChestPolicy.Tier(name, biomeTier);
         }
     }
 
@@ -226,12 +226,12 @@ namespace SolreTec.WorthwhileTreasures
             if (instance == null || !instance.diagnosticLogging.Value) return;
             try {
                 string raw = chest.gameObject.name;
-                string name = view ? Utils.GetPrefabName(view.gameObject) : string.Empty;
+                string canonical = view ? Utils.GetPrefabName(view.gameObject) : string.Empty;
                 if (raw.IndexOf("TreasureChest", StringComparison.OrdinalIgnoreCase) < 0 &&
-                    name.IndexOf("TreasureChest", StringComparison.OrdinalIgnoreCase) < 0)
+                    canonical.IndexOf("TreasureChest", StringComparison.OrdinalIgnoreCase) < 0)
                     return;
 
-                var z = view ? view.GetZDO() : null;
+                var zdo = view ? view.GetZDO() : null;
                 var inv = (Inventory)InventoryField.GetValue(chest);
                 int coins = 0;
                 int itemCount = 0;
@@ -250,13 +250,13 @@ namespace SolreTec.WorthwhileTreasures
 
                 var piece = chest.GetComponent<Piece>();
                 instance.Logger.LogInfo("CHEST AUDIT stage=" + stage + " reason=" + reason +
-                    " raw=" + raw + " canonical=" + name + " position=" + chest.transform.position +
-                    " id=" + (z == null ? "none" : z.m_uid.ToString()) +
-                    " prefab=" + (z == null ? 0 : z.GetPrefab()) +
+                    " raw=" + raw + " canonical=" + canonical + " position=" + chest.transform.position +
+                    " id=" + (zdo == null ? "none" : zdo.m_uid.ToString()) +
+                    " prefab=" + (zdo == null ? 0 : zdo.GetPrefab()) +
                     " owner=" + (view && view.IsOwner()) +
                     " creator=" + (piece ? piece.GetCreator() : 0L) +
-                    " applied=" + (z != null && z.GetBool(Applied, false)) +
-                    " defaults=" + (z != null && z.GetBool(ZDOVars.s_addedDefaultItems, false)) +
+                    " applied=" + (zdo != null && zdo.GetBool(Applied, false)) +
+                    " defaults=" + (zdo != null && zdo.GetBool(ZDOVars.s_addedDefaultItems, false)) +
                     " db=" + (ObjectDB.instance != null) +
                     " slots=" + (inv == null ? "none" : inv.GetWidth() + "x" + inv.GetHeight()) +
                     " coins=" + coins + " items=" + itemCount +
@@ -279,9 +279,9 @@ namespace SolreTec.WorthwhileTreasures
                 return;
             }
 
-            var z = view.GetZDO();
+            var zdo = view.GetZDO();
             // This guard makes the reward happen at most once for each chest ZDO.
-            if (z.GetBool(Applied, false)) {
+            if (zdo.GetBool(Applied, false)) {
                 Audit(chest, view, "reward-skip", "already-applied");
                 return;
             }
@@ -346,7 +346,7 @@ namespace SolreTec.WorthwhileTreasures
             // repeated.
             if (!(bonus != null && AddFullAmount(stage, coinPrefab, coins) &&
                   AddFullAmount(stage, bonus, extra))) {
-                z.Set(Applied, true);
+                zdo.Set(Applied, true);
                 instance.Logger.LogWarning("Treasure bonus skipped: insufficient space or missing item. Original loot preserved.");
                 Audit(chest, view, "reward-skip", "reward-capacity-or-prefab");
                 return;
@@ -361,8 +361,8 @@ namespace SolreTec.WorthwhileTreasures
             AccessTools.Method(typeof(Inventory), "UpdateTotalWeight").Invoke(inv, null);
             // Contents are saved before the flags are set, and Jackpot is written before Applied.
             Save.Invoke(chest, null);
-            z.Set(Jackpot, jackpot);
-            z.Set(Applied, true);
+            zdo.Set(Jackpot, jackpot);
+            zdo.Set(Applied, true);
             instance.Logger.LogInfo("Treasure generated: " + chest.gameObject.name +
                 ", coins=" + coins + ", jackpot=" + jackpot);
             Audit(chest, view, "reward-saved", "success");
@@ -391,13 +391,13 @@ namespace SolreTec.WorthwhileTreasures
             if (!granted || Player.m_localPlayer == null || view == null || !view.IsOwner())
                 return;
 
-            var z = view.GetZDO();
-            if (z == null || !z.GetBool(Jackpot, false) || z.GetBool(Heard, false))
+            var zdo = view.GetZDO();
+            if (zdo == null || !zdo.GetBool(Jackpot, false) || zdo.GetBool(Heard, false))
                 return;
 
             // Heard is set before the message and sound, so a failure in the audio code cannot
             // make the jackpot play again.
-            z.Set(Heard, true);
+            zdo.Set(Heard, true);
             Player.m_localPlayer.Message(MessageHud.MessageType.Center,
                 "Treasure jackpot!");
 
