@@ -72,8 +72,7 @@ namespace SolreTec.WorthwhileTreasures
                 // Takes the text between the last '(' and the closing ')'; any other text, such as
                 // "(x)", stops the loop and keeps the name as it is.
                 string suffix = name.Substring(open + 1, name.Length - open - 2);
-                int copy;
-                if (suffix != "Clone" && !int.TryParse(suffix, out copy))
+                if (suffix != "Clone" && !int.TryParse(suffix, out _))
                     break;
 
                 name = name.Substring(0, open).TrimEnd();
